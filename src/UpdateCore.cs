@@ -116,7 +116,7 @@ namespace Supper
             this.root = new DirectoryInfo(root).FullName;
             this.progress = progress;
             this.gameRunning = gameRunning;
-            endpoint = new Uri("https://launcher-update.example/supper-update/", UriKind.Absolute);
+            endpoint = new Uri(Environment.GetEnvironmentVariable("SUPPER_CHANNEL") ?? Trust.Channel, UriKind.Absolute);
             // Accepts HTTPS, or plain HTTP only when the host is loopback.
             if (endpoint.Scheme != Uri.UriSchemeHttps && (!endpoint.IsLoopback || endpoint.Scheme != Uri.UriSchemeHttp)) throw new ArgumentException("Địa chỉ cập nhật phải dùng HTTPS.");
         }
@@ -196,8 +196,8 @@ namespace Supper
                 byte[] signature = Convert.FromBase64String(envelope.signature);
                 using (RSA key = RSA.Create())
                 {
-                    // Public key built from an embedded modulus and the exponent 65537.
-                    key.ImportParameters(new RSAParameters { Modulus = Convert.FromBase64String("ke1+9NjRfK1Uxl6nmvTZdzj4Kk+sM8T26L2meMkq/RGton7nXmhE3z9V/8yV2LatbJDihHQChNLJj7ckTgwWnFFyUrRZeuGl0paGsyDeKP1hVcEGoondzlGSHnQQdsrKnBMZCiRMdxpH3Jwi69YRf1jFDvrnkCf78PTOZOYwu5zHpV5snRTbz1XA8Q51RRwphp1icHJvzPw41QGsss6Utn9Y8hP0COWV5H0iDg0mIvmL3kOqOuQMwHrRh57Qu3HGnBuFDgc1MPNQBYtM/r7ppDQFaJltASEfO0vy25m+kbxefNLGTGl+C3DjXUyv5SVpS6OanyrTLUGQ7nzsu2/DzU2dPi/pGKcP8MevCShRFB4YupZm4zmX4DaBqOKD/fg0Zd5vRrh5uMmesp2jPGcItRO4raqIqy46VOuZplKo7l36QPqSAI85d1qnrNptx7bZqMp5rG4HqceRtvPRWlpnZ42VkDTt2zsgfMLva5ejGa1XAtq4EkPnMp+3ZamxCPjT"), Exponent = Convert.FromBase64String("AQAB") });
+                    // Public key from Trust, or the modulus the SUPPER_MODULUS setting names.
+                    key.ImportParameters(new RSAParameters { Modulus = Convert.FromBase64String(Environment.GetEnvironmentVariable("SUPPER_MODULUS") ?? Trust.Modulus), Exponent = Convert.FromBase64String(Trust.Exponent) });
                     if (!key.VerifyData(manifest, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) throw new FormatException("Signature");
                 }
                 Release release = Json.Deserialize<Release>(Encoding.UTF8.GetString(manifest));
@@ -446,6 +446,21 @@ namespace Supper
                     if (completed != file.size) throw new IOException("Tải bị gián đoạn. Bấm Thử lại để tải tiếp.");
                 }
             }
+        }
+
+        /// <summary>
+        /// Leaves the verified blob at Blob(file, ".bin") for Install. A ".bin" that already
+        /// matches is kept; otherwise the ".part" is filled or resumed and must match the signed
+        /// size and hash before it becomes the ".bin". Without download a missing blob is an error.
+        /// </summary>
+        private void PrepareBlob(ReleaseFile file, bool download, CancellationToken token, Action<int> received)
+        {
+            string blob = Blob(file, ".bin"), part = Blob(file, ".part");
+            if (Matches(blob, file)) return;
+            if (!download) throw new IOException("Thiếu tệp đã tải của bản cập nhật. Hãy mở lại launcher.");
+            FetchBlob(file, part, token, received);
+            if (!Matches(part, file)) { File.Delete(part); throw new InvalidDataException("Tệp tải về không khớp danh sách đã ký."); }
+            MoveIntoPlace(part, blob);
         }
 
         private long PrepareDownloads(ReleaseFile[] downloads, bool applyHelper, CancellationToken token)
