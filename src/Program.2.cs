@@ -136,11 +136,14 @@ namespace Supper {
             new UpdateCore(root, progress, () => GameRunning(Path.Combine(root, "Bin64", "Game.exe")));
         /// <summary>
         /// The 32768-character buffer holds extended-length paths. The input is returned unchanged
-        /// when the call fails (0) or when the result would not fit (length at or above capacity).
+        /// when the call fails (0) or when the result would not fit (length at or above capacity),
+        /// and where kernel32 has no such entry, as under Mono.
         /// </summary>
         static string ShortPath(string file) {
             var value = new StringBuilder(32768);
-            uint length = GetShortPathName(file, value, (uint)value.Capacity);
+            uint length;
+            try { length = GetShortPathName(file, value, (uint)value.Capacity); }
+            catch (TypeLoadException) { return file; }
             return length == 0 || length >= value.Capacity ? file : value.ToString();
         }
         /// <summary>
