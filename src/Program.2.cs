@@ -95,8 +95,11 @@ namespace Supper {
             Process process;
             try { process = Process.GetProcessById(pid); }
             catch (ArgumentException) { return; }
+            // Mono's WaitForExit returns at once for a process it did not start, so HasExited is
+            // polled as well.
             using (process)
-                if (!process.WaitForExit(30000)) throw new IOException("Launcher đang mở. Hãy đóng rồi mở lại Supper.");
+                for (var waited = Stopwatch.StartNew(); !process.WaitForExit(100) && !process.HasExited; Thread.Sleep(100))
+                    if (waited.ElapsedMilliseconds >= 30000) throw new IOException("Launcher đang mở. Hãy đóng rồi mở lại Supper.");
         }
         /// <summary>
         /// Writes an object with camelCase property names as JSON. Checks go to check-result.json
@@ -258,9 +261,11 @@ namespace Supper {
         static Button WebButton(string text, string relative) {
             var button = new Button { Text = text, AutoSize = true };
             button.Click += (sender, args) => {
+                var page = new ProcessStartInfo(new Uri(new Uri(Trust.Website), relative).AbsoluteUri) { UseShellExecute = true };
+                // Mono finds xdg-open for a web address but never starts it, so there it is started directly.
+                if (Type.GetType("Mono.Runtime") != null) page = new ProcessStartInfo("xdg-open", "\"" + page.FileName + "\"");
                 try {
-                    using (Process.Start(new ProcessStartInfo(
-                        new Uri(new Uri(Trust.Website), relative).AbsoluteUri) { UseShellExecute = true })) { }
+                    using (Process.Start(page)) { }
                 }
                 catch (Win32Exception error) { MessageBox.Show(error.Message, "Supper"); }
             };

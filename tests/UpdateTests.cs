@@ -129,5 +129,14 @@ namespace Supper.Tests {
             Assert.Contains("\"changedFiles\":2", result);
             Assert.Contains("\"helper\":false", result);
         }
+
+        [Fact]
+        public void AnInstalledProgramIsRefusedWhileAnUpdateIsPending() {
+            var root = Root();
+            var core = Program.CreateCore(root, (message, percent) => { });
+            Directory.CreateDirectory(Path.Combine(root, "_Update"));
+            File.WriteAllText(Path.Combine(root, "_Update/applying.json"), "{}");
+            using (core.AcquireLock()) Assert.True(core.HasPendingUpdate);
+        }
     }
 }
