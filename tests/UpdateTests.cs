@@ -138,5 +138,25 @@ namespace Supper.Tests {
             File.WriteAllText(Path.Combine(root, "_Update/applying.json"), "{}");
             using (core.AcquireLock()) Assert.True(core.HasPendingUpdate);
         }
+
+        [Fact]
+        public void AChangedLauncherIsAppliedByTheHelperAfterUpdateOnly() {
+            var folder = ProgramTests.GameFolder();
+            var release = Release("Bin64/Game.exe", "game", "Patch/LoginServer.txt", "login");
+            var launcher = File.ReadAllBytes(Path.Combine(folder, "Supper.exe"));
+            File.WriteAllBytes(Path.Combine(release, "Supper.exe"), launcher.Concat(new byte[] { 0 }).ToArray());
+            var result = Path.Combine(folder, "_Update/apply-result.json");
+            using (var server = new Server(release, 8)) {
+                Assert.Equal(0, ProgramTests.RunSupper(folder, "--update-only", server.Channel, server.Modulus));
+                for (var waited = 0; !File.Exists(result) && waited < 600; waited++) Thread.Sleep(100);
+            }
+            Assert.Contains("\"release\":8", File.ReadAllText(result));
+            Assert.Equal(launcher.Length + 1, new FileInfo(Path.Combine(folder, "Supper.exe")).Length);
+        }
+
+        [Fact]
+        public void TheHelperRefusesWhenNothingIsPending() {
+            Assert.Throws<IOException>(() => Program.CreateCore(Root(), (message, percent) => { }).Run(true, CancellationToken.None));
+        }
     }
 }
