@@ -96,9 +96,9 @@ namespace Supper {
             try { process = Process.GetProcessById(pid); }
             catch (ArgumentException) { return; }
             // Mono's WaitForExit returns at once for a process it did not start, so HasExited is
-            // polled as well.
+            // polled instead.
             using (process)
-                for (var waited = Stopwatch.StartNew(); !process.WaitForExit(100) && !process.HasExited; Thread.Sleep(100))
+                for (var waited = Stopwatch.StartNew(); !process.HasExited; Thread.Sleep(100))
                     if (waited.ElapsedMilliseconds >= 30000) throw new IOException("Launcher đang mở. Hãy đóng rồi mở lại Supper.");
         }
         /// <summary>
