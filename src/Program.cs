@@ -58,7 +58,7 @@ namespace Supper {
                     WaitForLauncher(int.Parse(arguments[1]));
                     var applied = core.Run(true, CancellationToken.None);
                     if (unattended) Record(core, applied, "apply-result.json");
-                    else Start(core.Resolve("Supper.exe"), "", true);
+                    else Start(core.Resolve(UpdateCore.Launcher), "", true);
                     return 0;
                 }
                 if (unattended) {
@@ -187,7 +187,7 @@ namespace Supper {
         /// off. Visible is passed as false, so the helper runs with no window.
         /// </summary>
         internal static void StartHelper(UpdateCore core, bool unattended) {
-            using (var locked = core.AcquireLock()) {
+            using (core.AcquireLock()) {
                 if (!core.HasPendingUpdate) return;
                 var helper = core.Resolve(Helper);
                 File.Copy(Application.ExecutablePath, helper, true);
@@ -245,7 +245,7 @@ namespace Supper {
             layout.Controls.Add(actions, 0, 3);
             Controls.Add(layout);
             AcceptButton = play;
-            play.Click += (sender, args) => OpenInstalled("Bin64/Game.exe", "-fl");
+            play.Click += (sender, args) => OpenInstalled(UpdateCore.Game, "-fl");
             auto.Click += (sender, args) => OpenInstalled(Program.Auto, "");
             retry.Click += async (sender, args) => await Check();
             // Retry is hidden and play is disabled while a check runs, so the buttons cannot start
@@ -294,9 +294,7 @@ namespace Supper {
                 status.Text = result.Offline ? String.Format("Máy chủ cập nhật chưa phản hồi. Có thể vào game với bản {0}.", result.Release)
                     : String.Format("Bản {0} đã sẵn sàng.", result.Release);
                 play.Enabled = true;
-                // This path is the same as Program.Auto, so the button appears only when that
-                // executable exists.
-                auto.Visible = File.Exists(core.Resolve("Auto/BatDau_SuDung_AutoTLBB.exe"));
+                auto.Visible = File.Exists(core.Resolve(Program.Auto));
             }
             catch (Exception error) when (!stop.IsCancellationRequested) { status.Text = Program.Describe(error); retry.Visible = true; }
             catch (Exception) when (stop.IsCancellationRequested) { }
@@ -310,10 +308,10 @@ namespace Supper {
         void OpenInstalled(string file, string arguments) {
             try {
                 var core = Program.CreateCore(root, (message, percent) => {});
-                using (var locked = core.AcquireLock()) {
+                using (core.AcquireLock()) {
                     if (core.HasPendingUpdate) throw new IOException("Supper đang cập nhật. Hãy mở lại launcher.");
                     var ready = core.Resolve(file);
-                    if (file == "Bin64/Game.exe") {
+                    if (file == UpdateCore.Game) {
                         if (Program.GameRunning(ready)) throw new IOException("Cửa sổ game đang mở.");
                         core.SetGameCodePage();
                     }

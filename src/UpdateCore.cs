@@ -27,8 +27,7 @@ namespace Supper
     internal sealed partial class UpdateCore
     {
         /// <summary>
-        /// Caps manifest bytes read from disk or network; the serializer's MaxJsonLength uses the
-        /// same 12 MiB figure.
+        /// Caps manifest bytes read from disk or network, and the serializer's MaxJsonLength.
         /// </summary>
         private const int ManifestLimit = 12 * 1024 * 1024;
         /// <summary>
@@ -58,9 +57,9 @@ namespace Supper
         internal const string Launcher = "Supper.exe";
         internal const string Game = "Bin64/Game.exe";
         // First release that installs the boot assets the launcher reads before it can update itself.
-        private const long StartupFilesSince = 20_261_211_06;
+        private const long StartupFilesSince = 2026121106;
         // First release with the encoding setting: launchers from an earlier release never read the file.
-        private const long LocaleFileSince = 20_261_211_07;
+        private const long LocaleFileSince = 2026121107;
         private const string LegacyResources = "Bin/FairyResources.cfg";
         /// <summary>
         /// The file SetGameCodePage edits; from LocaleFileSince on it is a required entry.
@@ -94,7 +93,7 @@ namespace Supper
         /// a manifest path.
         /// </summary>
         private static readonly HashSet<string> PrivateParts = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "accounts", "logs", "log", "cache", "screenshots", "uidebug", "gmtool", "fjqhgmtoolsoso", "debuglistbox", "login.json", "mybase.json", "settings.dat" };
-        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 12 * 1024 * 1024, RecursionLimit = 12 };
+        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = ManifestLimit, RecursionLimit = 12 };
         /// <summary>
         /// Absolute root; every relative path is combined onto it by Resolve.
         /// </summary>
@@ -532,7 +531,7 @@ namespace Supper
                 // and 4 MB already partial, that is 6 + 2*10 = 26 MB, since every extra target
                 // needs its own copy.
                 long needed = downloads.Sum(group => { ReleaseFile item = group.First(); return new FileInfo(Blob(item, ".bin")).Exists ? 0 : item.size - PartialLength(item); });
-                needed += downloads.Sum(group => ((long)group.Count() - 1) * group.First().size);
+                needed += downloads.Sum(group => (group.Count() - 1) * group.First().size);
                 DriveInfo drive = new DriveInfo(Path.GetPathRoot(root));
                 if (drive.AvailableFreeSpace < needed) throw new IOException("Ổ đĩa không đủ chỗ trống để chuẩn bị bản cập nhật.");
                 result.TransferredBytes = PrepareDownloads(downloads.Select(group => group.First()).ToArray(), applyHelper, token);
