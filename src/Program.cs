@@ -261,9 +261,10 @@ namespace Supper {
         static Button WebButton(string text, string relative) {
             var button = new Button { Text = text, AutoSize = true };
             button.Click += (sender, args) => {
-                var page = new ProcessStartInfo(new Uri(new Uri(Trust.Website), relative).AbsoluteUri) { UseShellExecute = true };
+                var address = new Uri(new Uri(Trust.Website), relative).AbsoluteUri;
                 // Mono finds xdg-open for a web address but never starts it, so there it is started directly.
-                if (Type.GetType("Mono.Runtime") != null) page = new ProcessStartInfo("xdg-open", "\"" + page.FileName + "\"");
+                var page = Type.GetType("Mono.Runtime") != null ? new ProcessStartInfo("xdg-open", "\"" + address + "\"")
+                    : new ProcessStartInfo(address) { UseShellExecute = true };
                 try {
                     using (Process.Start(page)) { }
                 }
